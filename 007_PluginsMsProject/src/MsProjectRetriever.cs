@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 
@@ -22,6 +23,27 @@ namespace Plugins.MsProject
         {
             // Matches the process name case-insensitively.
             return string.Equals(application.ProcessName, "winproj", StringComparison.OrdinalIgnoreCase);
+        }
+
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            var window = application.WindowHandle.ToString();
+            try
+            {
+                var info = GetOpenedProjectAtTime();
+                m_cache[window] = info;
+                return info;
+            }
+            catch (COMException ex) when (unchecked((uint)ex.HResult) == RPC_E_SERVERCALL_RETRYLATER)
+            {
+                // The program is busy; the last answer for this window stands until it answers.
+                return m_cache.GetValueOrDefault(window);
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+                return null;
+            }
         }
 
         private DocumentInfo? GetOpenedProjectAtTime()
