@@ -1,3 +1,4 @@
+using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace PluginHost;
@@ -8,6 +9,7 @@ public static class HostServices
     public static IServiceCollection Create(string dataDir)
     {
         var services = new ServiceCollection();
+        services.AddSingleton(new GlobalAppSettings(dataDir));
         return services;
     }
 }

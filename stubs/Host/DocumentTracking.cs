@@ -94,6 +94,23 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         DocumentInfo GetDocument(ApplicationInfo application);
     }
 
+    /// <summary>A document found for a window, kept while it is fresh and the window still matches.</summary>
+    public class DocumentCache(ApplicationInfo applicationInfo, DocumentInfo documentInfo, DocumentCacheOption documentCacheOption)
+    {
+        private static readonly TimeSpan MaxAge = TimeSpan.FromMinutes(5);
+        private readonly DateTime _created = DateTime.UtcNow;
+
+        public DocumentInfo Document => documentInfo;
+
+        public DocumentCacheOption Option => documentCacheOption;
+
+        public bool IsUpToDate() => DateTime.UtcNow - _created < MaxAge;
+
+        public bool IsMatch(ApplicationInfo application) =>
+            string.Equals(application.ProcessName, applicationInfo.ProcessName, StringComparison.OrdinalIgnoreCase) &&
+            application.WindowTitle == applicationInfo.WindowTitle;
+    }
+
     public enum DocumentCacheOption
     {
         Basic,
