@@ -1,7 +1,7 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 
-[assembly: Oblatix.ManicTime.Shared.Plugins.Metadata.PluginMetadata(typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPluginServiceConfigurator), typeof(ManicTime.IServiceConfigurator))]
+[assembly: Finkit.ManicTime.Shared.Plugins.Metadata.PluginMetadata(typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPluginServiceConfigurator), typeof(ManicTime.IServiceConfigurator))]
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

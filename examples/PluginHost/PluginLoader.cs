@@ -37,7 +37,8 @@ public class PluginLoader(string dataDir, IServiceCollection hostServices)
         var context = new PluginContext
         {
             AssemblyDir = Path.GetDirectoryName(assembly.Location),
-            ContentDir = Directory.CreateDirectory(Path.Combine(dataDir, assembly.GetName().Name!)).FullName
+            ContentDir = Directory.CreateDirectory(Path.Combine(dataDir, assembly.GetName().Name!)).FullName,
+            Spec = assembly.GetName().Name
         };
         var configuratorConstructor = types
             .Single(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract)

@@ -31,6 +31,19 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
     {
         public string AssemblyDir { get; set; }
         public string ContentDir { get; set; }
+        /// <summary>Names the plug-in that registers a timeline type.</summary>
+        public string Spec { get; set; }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Plugins.Metadata
+{
+    /// <summary>Names an assembly's plug-in configurator and the type it serves as.</summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public class PluginMetadataAttribute(Type pluginType, Type contractType) : Attribute
+    {
+        public Type PluginType => pluginType;
+        public Type ContractType => contractType;
     }
 }
 

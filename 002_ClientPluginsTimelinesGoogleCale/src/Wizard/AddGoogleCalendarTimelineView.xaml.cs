@@ -1,5 +1,4 @@
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common.Globalization;
+using Finkit.ManicTime.Client.Main.Views;
 using System.Windows;
 using System.Windows.Controls;
 
