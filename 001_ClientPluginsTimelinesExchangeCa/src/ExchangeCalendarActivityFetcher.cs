@@ -12,6 +12,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
+using ManicTime.Office365Calendar.Models;
 
 // ReSharper disable once CheckNamespace
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -66,14 +67,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             DateTime start = new DateTime(startTime.Year, startTime.Month, startTime.Day, 00, 00, 20);
             DateTime end = new DateTime(endTime.Year, endTime.Month, endTime.Day, 23, 59, 20);
 
+            // The timeline's saved sign-in is handed to the shared credentials, so a fetch after a
+            // restart starts with its token, and a renewed one is saved on the timeline.
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+            {
+                this.credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+            }
+
             // Blocks until the service returns, because the caller enumerates synchronously.
-            IList<Office365ClientPluginEvent> events = this.office365CalenderService.GetEvents(start, end).GetAwaiter().GetResult();
+            IList<CalendarItem> events = this.office365CalenderService.GetCalendarItems(start, end, exchangeTimeline).GetAwaiter().GetResult();
 
             var result = new List<Activity>(events.Count);
             Func<Group> groupCreator = () => this.timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> activityCreator = () => this.timelineEntityFactory.Create<Activity>(timeline);
 
-            foreach (Office365ClientPluginEvent calendarEvent in events)
+            foreach (CalendarItem calendarEvent in events)
             {
                 Activity activity = activityCreator();
                 // The organizer is formatted through interpolation, so a null organizer gives an
@@ -87,23 +96,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 activity.Category = GroupHelper.GetOrCreate(CalendarCategory.Office365, groupCreator);
 
-                activity.Title = calendarEvent.Subject;
-                activity.Description = $"{calendarEvent.Body}";
+                activity.DisplayName = calendarEvent.Subject;
+                activity.DetailsDescription = $"{calendarEvent.Body}";
                 activity.Group = GroupHelper.GetOrCreate(CalendarGroup.Timeline, groupCreator);
 
                 // All-day events are pinned to midnight of their start date with a zero offset and
                 // last exactly one day, whatever end the service reports.
-                if (calendarEvent.IsAllDayEvent == true)
+                if (calendarEvent.IsAllDay == true)
                 {
                     DateTime startEvent = calendarEvent.Start?.DateTime ?? start;
 
-                    activity.BeginTime = new DateTimeOffset(startEvent.Year, startEvent.Month, startEvent.Day, 0, 0, 0, TimeSpan.Zero);
-                    activity.EndTime = activity.BeginTime.AddDays(1);
+                    activity.StartTime = new DateTimeOffset(startEvent.Year, startEvent.Month, startEvent.Day, 0, 0, 0, TimeSpan.Zero);
+                    activity.EndTime = activity.StartTime.AddDays(1);
                 }
                 else
                 {
                     // A missing start or end falls back to the edges of the query window.
-                    activity.BeginTime = calendarEvent.Start?.DateTime ?? start;
+                    activity.StartTime = calendarEvent.Start?.DateTime ?? start;
                     activity.EndTime = calendarEvent.End?.DateTime ?? end;
                 }
 

@@ -16,6 +16,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     using Finkit.ManicTime.Shared.Time;
     using LegacyApi;
     using ManicTime.Office365Calendar;
+using ManicTime.Office365Calendar.Models;
 
     /// <summary>
     /// Loads the same calendar activities as the timeline fetcher, but for the day view, on a
@@ -72,13 +73,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     var start = new DateTime(startTime.Year, startTime.Month, startTime.Day, 00, 00, 20);
                     var end = new DateTime(endTime.Year, endTime.Month, endTime.Day, 23, 59, 20);
-                    IList<Office365ClientPluginEvent> events = this.office365CalenderService.GetEvents(start, end).GetAwaiter().GetResult();
+                    // The timeline's saved sign-in is handed to the shared credentials, so a fetch after a
+                    // restart starts with its token, and a renewed one is saved on the timeline.
+                    var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                    if (exchangeTimeline.AccessToken != null)
+                    {
+                        this.credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+                    }
+
+                    IList<CalendarItem> events = this.office365CalenderService.GetCalendarItems(start, end, exchangeTimeline).GetAwaiter().GetResult();
 
                     var result = new List<Activity>(events.Count);
                     Func<Group> groupCreator = () => this.timelineEntityFactory.Create<Group>(timeline);
                     Func<Activity> activityCreator = () => this.timelineEntityFactory.Create<Activity>(timeline);
 
-                    foreach (Office365ClientPluginEvent calendarEvent in events)
+                    foreach (CalendarItem calendarEvent in events)
                     {
                         Activity activity = activityCreator();
                         activity.Tags = $"{this.office365CalenderService.GetEventOrganizer(calendarEvent)}".Trim();
@@ -90,22 +99,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                         activity.Category = GroupHelper.GetOrCreate(CalendarCategory.Office365, groupCreator);
 
-                        activity.Title = calendarEvent.Subject;
-                        activity.Description = $"{calendarEvent.Body}";
+                        activity.DisplayName = calendarEvent.Subject;
+                        activity.DetailsDescription = $"{calendarEvent.Body}";
                         activity.Group = GroupHelper.GetOrCreate(CalendarGroup.Timeline, groupCreator);
 
-                        if (calendarEvent.IsAllDayEvent == true)
+                        if (calendarEvent.IsAllDay == true)
                         {
                             // If the event has no start, the all-day entry takes the date of the
                             // query window's start.
                             DateTime startEvent = calendarEvent.Start?.DateTime ?? start;
 
-                            activity.BeginTime = new DateTimeOffset(startEvent.Year, startEvent.Month, startEvent.Day, 0, 0, 0, TimeSpan.Zero);
-                            activity.EndTime = activity.BeginTime.AddDays(1);
+                            activity.StartTime = new DateTimeOffset(startEvent.Year, startEvent.Month, startEvent.Day, 0, 0, 0, TimeSpan.Zero);
+                            activity.EndTime = activity.StartTime.AddDays(1);
                         }
                         else
                         {
-                            activity.BeginTime = calendarEvent.Start?.DateTime ?? start;
+                            activity.StartTime = calendarEvent.Start?.DateTime ?? start;
                             activity.EndTime = calendarEvent.End?.DateTime ?? end;
                         }
 

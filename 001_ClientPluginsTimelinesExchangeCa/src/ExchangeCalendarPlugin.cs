@@ -1,9 +1,7 @@
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Client.Views.DayView.Types;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;

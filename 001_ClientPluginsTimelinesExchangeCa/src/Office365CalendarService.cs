@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -43,15 +43,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			return await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
 		}
 
+		/// <summary>
+		/// The organizer's name, or null when the item has none.
+		/// </summary>
+		public string GetEventOrganizer(CalendarItem calendarItem)
+		{
+			return calendarItem.Organizer?.EmailAddress?.Name;
+		}
+
 		private async Task PrepareActualAuthorization(ExchangeCalendarTimeline timeline)
 		{
 			// Renews when the token expires within two minutes, so it cannot lapse while a request
 			// is in flight.
-			if (DateTimeOffset.Now + TimeSpan.FromMinutes(2) > _globCredentials.ValidUntil)
+			if (DateTimeOffset.Now + TimeSpan.FromMinutes(2) > _globCredentials.ValidUntilUtc)
 			{
 				// With no token cache there is nothing to refresh silently, so a full sign-in runs
 				// instead.
-				if (_globCredentials.TokenCache == null)
+				if (_globCredentials.SerializedTokenCache == null)
 				{
 					await _authentication.AuthenticateAsync().ConfigureAwait(false);
 				}
@@ -71,10 +79,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private void UpdateSavedCredentials(ExchangeCalendarTimeline timeline)
 		{
 			timeline.AccessToken = _globCredentials.AccessToken;
-			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntil);
+			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
 			// Widens each cached byte to an int for the timeline's stored form.
-			timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(x => (int)x).ToArray();
-			timeline.SerializedTokenCacheFormat = _globCredentials.TokenCacheFormat;
+			timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+			timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 
 			// Blocks on the save; the returned timestamp is copied back so later saves of this
 			// timeline use the current version.

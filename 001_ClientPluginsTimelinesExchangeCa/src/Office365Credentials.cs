@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				// as already expired instead of failing the load.
 				ValidUntilUtc = DateTimeOffset.Parse( timeline.ValidUntilUtc );
 			}
-			catch ( FormatException )
+			catch ( Exception ex ) when ( ex is FormatException or ArgumentNullException )
 			{
 				ValidUntilUtc = DateTimeOffset.MinValue;
 			}

@@ -67,7 +67,7 @@ public static class Timelines
         activity.Category == null ? null : $"category: {activity.Category.DisplayName}",
         string.IsNullOrEmpty(activity.Tags) ? null : $"tags: {activity.Tags}",
         activity.IsActive ? null : "inactive",
-        activity.DetailsDescription == activity.DisplayName ? null : $"details: {activity.DetailsDescription}",
+        string.IsNullOrEmpty(activity.DetailsDescription) || activity.DetailsDescription == activity.DisplayName ? null : $"details: {activity.DetailsDescription}",
         $"source: {activity.SourceId}"
     }.Where(part => part != null));
 }

@@ -34,6 +34,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 : new Dictionary<string, JsonNode>();
         }
 
+        public TimeSpan DayStartShift => DayStartShifting.DayStartShiftAppSettingsExtensions.GetDayStartShift(GetSnapshot());
+
         public IGlobalAppSettingsSnapshot GetSnapshot(object context = null, bool reload = false)
         {
             lock (_lock)

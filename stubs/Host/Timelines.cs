@@ -235,13 +235,7 @@ namespace Finkit.ManicTime.Client.Views.DayView
 
 namespace Finkit.ManicTime.Shared.DayStartShifting
 {
-    /// <summary>How far after midnight the user's day starts.</summary>
-    public readonly struct DayStartShift(TimeSpan shift)
-    {
-        public TimeSpan Shift => shift;
-
-        public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.Shift;
-    }
+    using Finkit.ManicTime.Shared.Time;
 
     public static class DayStartShiftAppSettingsExtensions
     {
@@ -252,6 +246,9 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 
         /// <summary>The day that a moment belongs to when days start at the shift.</summary>
         public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date;
+
+        /// <summary>A time moved back by the shift, so the start of a shifted day becomes midnight.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
     }
 }
 
@@ -303,6 +300,18 @@ namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
 
 namespace Finkit.ManicTime.Shared.Time
 {
+    /// <summary>How far after midnight the user's day starts.</summary>
+    public readonly struct DayStartShift(TimeSpan shift)
+    {
+        public DayStartShift(int dayNumber, TimeSpan shift, TimeSpan nextShift) : this(shift)
+        {
+        }
+
+        public TimeSpan Shift => shift;
+
+        public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.Shift;
+    }
+
     public enum DateKind
     {
         /// <summary>The midnight that starts the day.</summary>
@@ -314,5 +323,48 @@ namespace Finkit.ManicTime.Shared.Time
         /// <summary>The date of a day number (DateOnly.DayNumber).</summary>
         public static DateTime GetDate(this int dayNumber, DateKind kind) =>
             DateOnly.FromDayNumber(dayNumber).ToDateTime(TimeOnly.MinValue);
+    }
+}
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>A client service that the calendar plug-ins are handed and do not use.</summary>
+    public class IPE
+    {
+    }
+}
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+    /// <summary>Stores a changed timeline; the client gives it a new timestamp.</summary>
+    public class TimelinesMessageClient
+    {
+        public List<Timeline> Saved { get; } = new();
+
+        public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
+        {
+            lock (Saved)
+            {
+                timeline.Timestamp++;
+                Saved.Add(timeline);
+            }
+            return Task.FromResult(timeline);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset time) => time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
     }
 }

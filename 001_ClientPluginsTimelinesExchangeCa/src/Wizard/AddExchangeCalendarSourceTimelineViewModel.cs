@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using ManicTime.Office365Calendar.Utils;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
