@@ -1,16 +1,14 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Finkit.ManicTime.Client.Main.Plugins;
-using Finkit.ManicTime.Client.Main.Services;
-using Finkit.ManicTime.Client.Main.Timelines;
-using Finkit.ManicTime.Common.Activities;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
-using Finkit.ManicTime.Common.Timelines;
 using ManicTime;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -28,6 +26,44 @@ public class OutlookCalendarPlugin
     /// </summary>
     public const string SourceTypeName = "ManicTime/OutlookCalendar";
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        OutlookCalendarDayViewLoader loader,
+        System.Func<OutlookCalendarWizardStep> createOutlookCalendarWizardStep,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType =
+            new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(NameKey))
+                .WithAllowMultipleInstances(true);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+
+        // Each created timeline gets fixed names and a default display name taken from its
+        // timeline type's localized name.
+        timelineTypeRegistry
+            .RegisterTimelineFactory(TimelineTypeName, () =>
+                new OutlookCalendarTimeline(
+                    timelineType,
+                    "OutlookCalendar",
+                    "OutlookCalendar",
+                    timeline => timeline.TimelineType.GetDefaultDisplayName())
+            );
+        timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createOutlookCalendarWizardStep);
+        sourceTypeRegistry
+            .RegisterSourceType(
+                new SourceType(SourceTypeName, () => translator.GetTranslation("SourceType.OutlookCalendar.Name"), 92)
+                    .WithHelpTopic(WebTopics.HelpAddOutlookTimeline)
+                    .WithIcon32Path("32/OutlookCalendar32.png")
+                    .WithGetDescription(() => translator.GetTranslation("SourceType.OutlookCalendar.Description")));
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator

@@ -46,8 +46,16 @@ try
             return 0;
         case "timeline" when args.Length >= 4:
             var timeline = Timelines.Create(registry, args[1], args.Skip(4));
-            foreach (var activity in Timelines.Fetch(registry, timeline, DateOnly.Parse(args[2]), DateOnly.Parse(args[3])))
-                Console.WriteLine(Timelines.Describe(activity));
+            try
+            {
+                foreach (var activity in Timelines.Fetch(registry, timeline, DateOnly.Parse(args[2]), DateOnly.Parse(args[3])))
+                    Console.WriteLine(Timelines.Describe(activity));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"error: {ex.Message}");
+                return 1;
+            }
             return 0;
         case "dayview" when args.Length >= 4:
             var answers = Timelines.LoadDayView(registry, [Timelines.Create(registry, args[1], args.Skip(4))], DateTime.Parse(args[2]), DateTime.Parse(args[3]));

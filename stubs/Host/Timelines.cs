@@ -262,6 +262,16 @@ namespace Finkit.ManicTime.Common
         public static DateTime AsEndDateTime(int date, TimeSpan dayStartShift) => AsStartDateTime(date + 1, dayStartShift);
     }
 
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked at random, the same one for the same seed text.</summary>
+        public static int GetRandomColor(string seed)
+        {
+            var random = new Random(seed.Aggregate(17, (hash, c) => unchecked(hash * 31 + c)));
+            return Shared.Helpers.ColorHelper.RgbValuesToColor((byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256));
+        }
+    }
+
     public static class DateTimeHelper
     {
         /// <summary>The calendar day of a time given without the day-start shift, such as an all-day event's start.</summary>
