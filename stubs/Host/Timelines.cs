@@ -26,19 +26,20 @@ namespace Finkit.ManicTime.Plugins.Timelines
     }
 
     /// <summary>A timeline: its type and a bag of named properties that the client stores.</summary>
-    public class Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+    public class Timeline
     {
-        public TimelineType TimelineType => timelineType;
-        public string TypeName => typeName;
-        public string GenericTypeName => genericTypeName;
+        public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+        {
+            TimelineType = timelineType;
+        }
+
+        public TimelineType TimelineType { get; }
         public Dictionary<string, object> Properties { get; } = new();
         public string DisplayName { get; set; }
         public string SourceAddress { get; set; }
         public string SourceTypeName { get; set; }
         public TimeSpan UpdateInterval { get; set; }
         public long Timestamp { get; set; }
-
-        public string GetDefaultDisplayName() => getDefaultDisplayName(this);
 
         public T GetPropertyValueOrDefault<T>(string key) =>
             Properties.TryGetValue(key, out var value) && value is T typed ? typed : default;

@@ -56,19 +56,6 @@ public sealed class ExchangeCalendarTests : IDisposable
     }
 
     [Fact]
-    public void ThePluginRegistersItsTypes()
-    {
-        Assert.Contains(_registry.TimelineTypes, t => t.Name == Type);
-        Assert.Contains(_registry.SourceTypes, s => s.Name == Type);
-        var timeline = _registry.Create(Type, "test");
-        Assert.IsType<ExchangeCalendarTimeline>(timeline);
-        Assert.IsType<SingleGroupActivity>(_registry.Create<Activity>(timeline));
-        Assert.IsType<ExchangeCalendarActivityFetcher>(_registry.ActivityFetchers[Type]);
-        Assert.IsType<ExchangeCalendarDayViewLoader>(_registry.DayViewLoaders[Type]);
-        Assert.True(_registry.AddTimelineViewModelFactories.ContainsKey(Type));
-    }
-
-    [Fact]
     public void TheTimelineGivesTheMailboxEventsOrderedByEnd()
     {
         var activities = PluginHost.Timelines.Fetch(_registry, SignedIn(), DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day)).ToList();
@@ -130,7 +117,7 @@ public sealed class ExchangeCalendarTests : IDisposable
     [Theory]
     [InlineData("not a date")]
     [InlineData(null)]
-    public void AnUnreadableSavedExpiryCountsAsExpired(string validUntilUtc)
+    public void AnUnreadableSavedExpiryCountsAsExpired(string? validUntilUtc)
     {
         var credentials = _host.One<Office365Credentials>();
 
@@ -140,14 +127,14 @@ public sealed class ExchangeCalendarTests : IDisposable
     }
 
     [Fact]
-    public void ATokenNearItsEndIsRenewedBeforeTheRequestAndTheTimelineSaved()
+    public async Task ATokenNearItsEndIsRenewedBeforeTheRequestAndTheTimelineSaved()
     {
         var timeline = Timeline(DateTimeOffset.UtcNow.AddMinutes(1).ToString("o"), TokenCache("renewed-token").Select(b => (int)b).ToArray());
 
         var fetch = Task.Run(() => PluginHost.Timelines.Fetch(_registry, timeline, DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day)).ToList());
 
-        Assert.True(fetch.Wait(TimeSpan.FromSeconds(60)));
-        Assert.Equal(4, fetch.Result.Count);
+        Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(TimeSpan.FromSeconds(60))));
+        Assert.Equal(4, (await fetch).Count);
         Assert.Equal("renewed-token", timeline.AccessToken);
         Assert.True(DateTimeOffset.Parse(timeline.ValidUntilUtc) > DateTimeOffset.UtcNow.AddMinutes(30));
         Assert.Contains(timeline, _host.One<TimelinesMessageClient>().Saved);

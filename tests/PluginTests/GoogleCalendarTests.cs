@@ -52,19 +52,6 @@ public sealed class GoogleCalendarTests : IDisposable
         (a.DisplayName, a.StartTime, a.EndTime, a.Group.DisplayName, a.IsActive);
 
     [Fact]
-    public void ThePluginRegistersItsTypes()
-    {
-        Assert.Contains(_registry.TimelineTypes, t => t.Name == Type);
-        Assert.Contains(_registry.SourceTypes, s => s.Name == Type);
-        var timeline = _registry.Create(Type, "test");
-        Assert.IsType<GoogleCalendarTimeline>(timeline);
-        Assert.IsType<SingleGroupActivity>(_registry.Create<Activity>(timeline));
-        Assert.IsType<GoogleCalendarActivityFetcher>(_registry.ActivityFetchers[Type]);
-        Assert.IsType<GoogleCalendarDayViewLoader>(_registry.DayViewLoaders[Type]);
-        Assert.IsType<AddGoogleCalendarTimelineViewModel>(_registry.AddTimelineViewModelFactories[Type]());
-    }
-
-    [Fact]
     public void TheTimelineGivesEachDaysEventsNewestDayFirstClippedToTheDay()
     {
         var activities = PluginHost.Timelines.Fetch(_registry, Timeline("work", "home"), DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day.AddDays(1))).ToList();

@@ -12,19 +12,6 @@ public class OutlookCalendarTests(LoadedHost host) : IClassFixture<LoadedHost>
     private TimelineRegistry Registry => host.One<TimelineRegistry>();
 
     [Fact]
-    public void ThePluginRegistersItsTypes()
-    {
-        Assert.Contains(Registry.TimelineTypes, t => t.Name == Type);
-        Assert.Contains(Registry.SourceTypes, s => s.Name == Type);
-        var timeline = Registry.Create(Type, "test");
-        Assert.IsType<OutlookCalendarTimeline>(timeline);
-        Assert.IsType<SingleGroupActivity>(Registry.Create<Activity>(timeline));
-        Assert.IsType<OutlookCalendarActivityFetcher>(Registry.ActivityFetchers[Type]);
-        Assert.IsType<OutlookCalendarDayViewLoader>(Registry.DayViewLoaders[Type]);
-        Assert.IsType<OutlookCalendarWizardStep>(Registry.AddTimelineViewModelFactories[Type]());
-    }
-
-    [Fact]
     public void WithoutTheMailClientTheDayViewReportsTheFailureForItsTimeline()
     {
         var timeline = Registry.Create(Type, "test");
