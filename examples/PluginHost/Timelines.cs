@@ -61,7 +61,7 @@ public static class Timelines
 
     public static string Describe(Activity activity) => string.Join("  ", new[]
     {
-        $"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}",
+        $"{activity.StartTime:yyyy-MM-dd HH:mm zzz} - {activity.EndTime:yyyy-MM-dd HH:mm zzz}",
         activity.DisplayName,
         $"group: {activity.Group?.DisplayName}",
         activity.Category == null ? null : $"category: {activity.Category.DisplayName}",

@@ -2,12 +2,15 @@
 // answers the two requests of the Exchange calendar plug-in, the signed-in user's calendar view
 // for a range and the mailbox's time zone, from a JSON file:
 //   { "timeZone": "W. Europe Standard Time", "events": [ <events as Graph gives them> ] }
-// Event times are read in the time zone that each names. A request without a bearer token is
+// Event times are read in the time zone that each names. With the request header
+// Prefer: outlook.timezone="<zone>", each timed event's start and end are converted into that zone
+// and name it; all-day events keep their dates and name it. A request without a bearer token is
 // refused.
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace GraphStandIn;
@@ -33,13 +36,31 @@ public class GraphStandInHandler(string dataFile) : HttpMessageHandler
                 var from = DateTimeOffset.Parse(query["startDateTime"]!);
                 var to = DateTimeOffset.Parse(query["endDateTime"]!);
                 value = new JsonArray(data["events"]!.AsArray()
-                    .Where(e => Moment(e!["start"]!) < to && Moment(e!["end"]!) > from)
-                    .Select(e => e!.DeepClone()).ToArray());
+                    .Select(e => InPreferredTimeZone(e!.DeepClone(), request))
+                    .Where(e => Moment(e["start"]!) < to && Moment(e["end"]!) > from).ToArray());
                 break;
             default:
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
         }
         return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new JsonObject { ["value"] = value }) });
+    }
+
+    private static JsonNode InPreferredTimeZone(JsonNode calendarEvent, HttpRequestMessage request)
+    {
+        var preferred = request.Headers.TryGetValues("Prefer", out var values)
+            ? Regex.Match(string.Join(",", values), "outlook\\.timezone=\"([^\"]+)\"")
+            : Match.Empty;
+        if (!preferred.Success)
+            return calendarEvent;
+        var zoneId = preferred.Groups[1].Value;
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(zoneId);
+        foreach (var time in new[] { calendarEvent["start"]!, calendarEvent["end"]! })
+        {
+            if ((bool?)calendarEvent["isAllDay"] != true)
+                time["dateTime"] = TimeZoneInfo.ConvertTime(Moment(time), zone).ToString("yyyy-MM-ddTHH:mm:ss.fffffff");
+            time["timeZone"] = zoneId;
+        }
+        return calendarEvent;
     }
 
     private static DateTimeOffset Moment(JsonNode time)

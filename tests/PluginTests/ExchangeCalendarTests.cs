@@ -18,13 +18,13 @@ public sealed class ExchangeCalendarTests : IDisposable
     public ExchangeCalendarTests()
     {
         var data = Path.Combine(Directory.CreateTempSubdirectory("graph-").FullName, "graph.json");
-        static string At(DateTime time) => $"{{ \"dateTime\": \"{time:yyyy-MM-ddTHH:mm:ss}.0000000\", \"timeZone\": \"UTC\" }}";
+        static string At(DateTime time, string zone = "UTC") => $"{{ \"dateTime\": \"{time:yyyy-MM-ddTHH:mm:ss}.0000000\", \"timeZone\": \"{zone}\" }}";
         File.WriteAllText(data, $$"""
             {
               "timeZone": "W. Europe Standard Time",
               "events": [
                 { "id": "standup", "subject": "Standup", "body": { "content": "Daily" }, "location": { "displayName": "Room 4" }, "categories": ["Work"],
-                  "start": {{At(Day.AddHours(8))}}, "end": {{At(Day.AddHours(8.25))}}, "organizer": { "emailAddress": { "name": "Ann Lee" } } },
+                  "start": {{At(Day.AddHours(17), "Tokyo Standard Time")}}, "end": {{At(Day.AddHours(17.25), "Tokyo Standard Time")}}, "organizer": { "emailAddress": { "name": "Ann Lee" } } },
                 { "id": "review", "subject": "Review", "isCancelled": true, "start": {{At(Day.AddHours(6))}}, "end": {{At(Day.AddHours(9))}},
                   "organizer": { "emailAddress": { "name": "Bo Chen" } } },
                 { "id": "late", "subject": "Late", "start": {{At(Day.AddHours(22.5))}}, "end": {{At(Day.AddHours(23.5))}} },
@@ -56,19 +56,18 @@ public sealed class ExchangeCalendarTests : IDisposable
     }
 
     [Fact]
-    public void TheTimelineGivesTheMailboxEventsOrderedByEnd()
+    public void TheTimelineGivesTheMailboxEventsOrderedByEndAtTheirMoments()
     {
         var activities = PluginHost.Timelines.Fetch(_registry, SignedIn(), DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day)).ToList();
 
+        DateTimeOffset Utc(double hours) => new(Day.AddHours(hours), TimeSpan.Zero);
         Assert.Equal(
         [
-            ("Standup", Day.AddHours(8.25), "Ann Lee"),
-            ("Review", Day.AddHours(9), "Bo Chen [Cancelled]"),
-            ("Late", Day.AddHours(23.5), ""),
-            ("Holiday", Day.AddDays(2), "")
-        ], activities.Select(a => (a.DisplayName, a.EndTime.DateTime, a.Tags)));
-        var holiday = activities[3];
-        Assert.Equal(new DateTimeOffset(Day.AddDays(1), TimeSpan.Zero), holiday.StartTime);
+            ("Standup", Utc(8), Utc(8.25), "Ann Lee"),
+            ("Review", Utc(6), Utc(9), "Bo Chen [Cancelled]"),
+            ("Late", Utc(22.5), Utc(23.5), ""),
+            ("Holiday", Utc(24), Utc(48), "")
+        ], activities.Select(a => (a.DisplayName, a.StartTime, a.EndTime, a.Tags)));
         Assert.Equal("Daily", activities[0].DetailsDescription);
         Assert.Single(activities.Select(a => a.Group).Distinct());
         Assert.Single(activities.Select(a => a.Category).Distinct());

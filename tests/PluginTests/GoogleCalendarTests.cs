@@ -20,6 +20,8 @@ public sealed class GoogleCalendarTests : IDisposable
     {
         _registry = _host.One<TimelineRegistry>();
         string At(double hours) => $"{{ \"dateTime\": \"{new DateTimeOffset(Day.AddHours(hours)):O}\" }}";
+        // The same moment given at an offset an hour east of this machine's.
+        string East(double hours) => $"{{ \"dateTime\": \"{new DateTimeOffset(Day.AddHours(hours)).ToOffset(TimeZoneInfo.Local.GetUtcOffset(Day) + TimeSpan.FromHours(1)):O}\" }}";
         var data = Path.Combine(_host.DataDir, "calendar.json");
         File.WriteAllText(data, $$"""
             {
@@ -28,7 +30,7 @@ public sealed class GoogleCalendarTests : IDisposable
               "colors": { "1": { "background": "#3366cc" } },
               "events": {
                 "work": [
-                  { "id": "standup", "summary": "Standup", "location": "Room 4", "start": {{At(9)}}, "end": {{At(9.25)}} },
+                  { "id": "standup", "summary": "Standup", "location": "Room 4", "start": {{East(9)}}, "end": {{East(9.25)}} },
                   { "id": "release", "summary": "Release", "start": {{At(23)}}, "end": {{At(25)}} }
                 ],
                 "home": [ { "id": "holiday", "summary": "Holiday", "start": { "date": "2026-12-15" }, "end": { "date": "2026-12-16" } } ]

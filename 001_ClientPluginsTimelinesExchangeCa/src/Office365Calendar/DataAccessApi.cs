@@ -26,7 +26,10 @@ public class DataAccessApi
         _httpClient.BaseAddress = new Uri("https://graph.microsoft.com/v1.0/");
     }
 
-    /// <summary>The occurrences of the user's calendar that overlap the range, every page of them.</summary>
+    /// <summary>
+    /// The occurrences of the user's calendar that overlap the range, every page of them, with their
+    /// times given in this machine's time zone.
+    /// </summary>
     public async Task<CalendarItem[]> GetCalendarItems(string accessToken, DateTime from, DateTime to)
     {
         var items = new List<CalendarItem>();
@@ -34,7 +37,7 @@ public class DataAccessApi
                   $"&endDateTime={Uri.EscapeDataString(to.ToUniversalTime().ToString("o"))}&$top=100";
         while (url != null)
         {
-            var page = await Get<CalendarViewPage>(accessToken, url).ConfigureAwait(false);
+            var page = await Get<CalendarViewPage>(accessToken, url, TimeZoneInfo.Local.Id).ConfigureAwait(false);
             items.AddRange(page.Value);
             url = page.NextLink;
         }
@@ -44,10 +47,14 @@ public class DataAccessApi
     public Task<Office365TimeZone> GetCalendarTimeZoneSetting(string accessToken) =>
         Get<Office365TimeZone>(accessToken, "me/mailboxSettings/timeZone");
 
-    private async Task<T> Get<T>(string accessToken, string url)
+    private async Task<T> Get<T>(string accessToken, string url, string timeZone = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        if (timeZone != null)
+        {
+            request.Headers.TryAddWithoutValidation("Prefer", $"outlook.timezone=\"{timeZone}\"");
+        }
         using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(JsonOptions).ConfigureAwait(false);

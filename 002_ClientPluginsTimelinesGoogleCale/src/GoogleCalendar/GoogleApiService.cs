@@ -51,7 +51,10 @@ public static class GoogleApiService
         return groups.ToArray();
     }
 
-    /// <summary>An all-day event has dates only: it starts at midnight of its first day.</summary>
+    /// <summary>
+    /// A timed event's times are turned into this machine's local time. An all-day event has dates
+    /// only: it starts at midnight of its first day.
+    /// </summary>
     private static CalendarEvent ToCalendarEvent(Event item) => new()
     {
         Id = item.Id,
@@ -59,8 +62,8 @@ public static class GoogleApiService
         Location = item.Location,
         Description = item.Description,
         IsAllDay = item.Start.Date != null,
-        StartTime = item.Start.DateTimeDateTimeOffset ?? DateTimeOffset.Parse(item.Start.Date),
-        EndTime = item.End.DateTimeDateTimeOffset ?? DateTimeOffset.Parse(item.End.Date)
+        StartTime = item.Start.DateTimeDateTimeOffset?.ToLocalTime() ?? DateTimeOffset.Parse(item.Start.Date),
+        EndTime = item.End.DateTimeDateTimeOffset?.ToLocalTime() ?? DateTimeOffset.Parse(item.End.Date)
     };
 }
 
