@@ -35,8 +35,11 @@ public class GraphStandInHandler(string dataFile) : HttpMessageHandler
                 var query = HttpUtility.ParseQueryString(request.RequestUri.Query);
                 var from = DateTimeOffset.Parse(query["startDateTime"]!);
                 var to = DateTimeOffset.Parse(query["endDateTime"]!);
+                var preferred = Regex.Match(request.Headers.TryGetValues("Prefer", out var prefer) ? string.Join(",", prefer) : "",
+                    "outlook\\.timezone=\"([^\"]+)\"");
+                var zoneId = preferred.Success ? preferred.Groups[1].Value : null;
                 value = new JsonArray(data["events"]!.AsArray()
-                    .Select(e => InPreferredTimeZone(e!.DeepClone(), request))
+                    .Select(e => InTimeZone(e!.DeepClone(), zoneId))
                     .Where(e => Moment(e["start"]!) < to && Moment(e["end"]!) > from).ToArray());
                 break;
             default:
@@ -45,14 +48,11 @@ public class GraphStandInHandler(string dataFile) : HttpMessageHandler
         return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new JsonObject { ["value"] = value }) });
     }
 
-    private static JsonNode InPreferredTimeZone(JsonNode calendarEvent, HttpRequestMessage request)
+    /// <summary>The event with its times in the requested zone; as it is when none was requested.</summary>
+    private static JsonNode InTimeZone(JsonNode calendarEvent, string? zoneId)
     {
-        var preferred = request.Headers.TryGetValues("Prefer", out var values)
-            ? Regex.Match(string.Join(",", values), "outlook\\.timezone=\"([^\"]+)\"")
-            : Match.Empty;
-        if (!preferred.Success)
+        if (zoneId == null)
             return calendarEvent;
-        var zoneId = preferred.Groups[1].Value;
         var zone = TimeZoneInfo.FindSystemTimeZoneById(zoneId);
         foreach (var time in new[] { calendarEvent["start"]!, calendarEvent["end"]! })
         {
