@@ -55,15 +55,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             DateTime endTime = endDate.GetDate(DateKind.Start);
             DateTime startTime = startDate.GetDate(DateKind.Start);
 
-            // A range that starts and ends on the same date still needs to cover that whole day,
-            // so the end moves to the next day.
-            if (startTime == endTime)
-            {
-                endTime = endTime.AddDays(1);
-            }
-
             // The query window runs from 20 seconds past midnight on the first day to 23:59:20 on
-            // the last. For example, 3 to 4 May queries 3 May 00:00:20 to 4 May 23:59:20.
+            // the last, so a range that starts and ends on the same date covers that whole day. For
+            // example, 3 to 4 May queries 3 May 00:00:20 to 4 May 23:59:20.
             DateTime start = new DateTime(startTime.Year, startTime.Month, startTime.Day, 00, 00, 20);
             DateTime end = new DateTime(endTime.Year, endTime.Month, endTime.Day, 23, 59, 20);
 

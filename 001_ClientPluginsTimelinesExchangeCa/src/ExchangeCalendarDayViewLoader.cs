@@ -63,14 +63,8 @@ using ManicTime.Office365Calendar.Models;
                     DateTime endTime = toLocalTime;
                     DateTime startTime = fromLocalTime;
 
-                    // Equal from and to times would give an empty range, so the end is pushed to
-                    // the following day. The times of day are then dropped below, leaving whole
-                    // dates.
-                    if (startTime == endTime)
-                    {
-                        endTime = endTime.AddDays(1);
-                    }
-
+                    // The times of day are dropped below, leaving whole dates, so equal from and
+                    // to times still give that whole day.
                     var start = new DateTime(startTime.Year, startTime.Month, startTime.Day, 00, 00, 20);
                     var end = new DateTime(endTime.Year, endTime.Month, endTime.Day, 23, 59, 20);
                     // The timeline's saved sign-in is handed to the shared credentials, so a fetch after a

@@ -151,6 +151,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 }
 
+                // A timed item wholly before or after the range, which the widened fetch also
+                // returns, is skipped, as the Office 365 path skips it.
+                if (!calendarItem.IsAllDayEvent && (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+                {
+                    continue;
+                }
+
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;
                 var summary = $"{calendarItem.Subject}{(string.IsNullOrEmpty(calendarItem.Location) ? "" : $" '{calendarItem.Location}'")}" +

@@ -58,7 +58,7 @@ public sealed class ExchangeCalendarTests : IDisposable
     [Fact]
     public void TheTimelineGivesTheMailboxEventsOrderedByEndAtTheirMoments()
     {
-        var activities = PluginHost.Timelines.Fetch(_registry, SignedIn(), DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day)).ToList();
+        var activities = PluginHost.Timelines.Fetch(_registry, SignedIn(), DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day.AddDays(1))).ToList();
 
         DateTimeOffset Utc(double hours) => new(Day.AddHours(hours), TimeSpan.Zero);
         Assert.Equal(
@@ -133,7 +133,7 @@ public sealed class ExchangeCalendarTests : IDisposable
         var fetch = Task.Run(() => PluginHost.Timelines.Fetch(_registry, timeline, DateOnly.FromDateTime(Day), DateOnly.FromDateTime(Day)).ToList());
 
         Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(TimeSpan.FromSeconds(60))));
-        Assert.Equal(4, (await fetch).Count);
+        Assert.Equal(3, (await fetch).Count);
         Assert.Equal("renewed-token", timeline.AccessToken);
         Assert.True(DateTimeOffset.Parse(timeline.ValidUntilUtc) > DateTimeOffset.UtcNow.AddMinutes(30));
         Assert.Contains(timeline, _host.One<TimelinesMessageClient>().Saved);
