@@ -87,14 +87,14 @@ public class GoogleCalendarService
 		if (this.CalendarColors == null)
 			await this.LoadCalendarColors(timelineKey);
 
-		var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+		using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
 		return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, this.CalendarColors).ConfigureAwait(false);
 	}
 
 	public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
 	{
-		var service = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+		using var service = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 		var list = await GoogleApiService.GetCalendarListAsync(service);
 
 		// Every entry starts unchecked, so the user has to choose calendars again each time the
@@ -116,7 +116,7 @@ public class GoogleCalendarService
 
 	private async Task LoadCalendarColors(string timelineKey)
 	{
-		var service = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+		using var service = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 		this.CalendarColors = await GoogleApiService.GetColorsAsync(service);
 	}
 

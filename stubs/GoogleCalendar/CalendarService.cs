@@ -10,7 +10,7 @@ using Google.Apis.Services;
 
 namespace Google.Apis.Calendar.v3
 {
-    public class CalendarService
+    public class CalendarService : IDisposable
     {
         public const string DataFileVariable = "GOOGLE_CALENDAR_STANDIN_DATA";
 
@@ -32,6 +32,11 @@ namespace Google.Apis.Calendar.v3
         public CalendarListResource CalendarList { get; }
         public ColorsResource Colors { get; }
         public EventsResource Events { get; }
+
+        /// <summary>The stand-in holds no connection, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class CalendarData

@@ -164,7 +164,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = State.EditedTimeline.DisplayName.IsNotEmpty() ?
                     State.EditedTimeline.DisplayName :
                     Translation.Current[LocKeys.YouGoogleTimeline];
-                await UpdateCalendarListAsync();
+                // A failed list request is shown like one after sign-in, so the handler still
+                // sets the command state below.
+                try
+                {
+                    await UpdateCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -179,6 +188,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                // A failure of an earlier attempt no longer counts once the user tries again.
+                Error = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
                 // A fresh source is made on each attempt, so a previous cancel does not affect a
@@ -290,8 +301,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // that should be configurable by user
             timeline.UpdateInterval = TimeSpan.FromMinutes(ResourceTables.GetDouble(0));
 
-            // only share calendar IDs that user have selected in calendar selection step
-            var selectedCalendars = CalendarList.Where(a => a.IsChecked).ToArray();
+            // only share calendar IDs that user have selected in calendar selection step; a list
+            // that could not be loaded holds none
+            var selectedCalendars = (CalendarList ?? []).Where(a => a.IsChecked).ToArray();
 
             // Selected calendars should be present for clients to properly continue
             // with wizard procedure.
