@@ -101,8 +101,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 error = value;
                 // Each different exception assigned here opens an error dialog at once. Assigning
-                // the same instance again is ignored by the equality check.
-                ViewHelper.ShowError(WindowHost, error);
+                // the same instance again is ignored by the equality check, and clearing it with
+                // null before a new sign-in attempt opens none.
+                if (error != null)
+                    ViewHelper.ShowError(WindowHost, error);
                 OnPropertyChanged(LocKeys.IsError);
             }
         }
