@@ -44,9 +44,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 			int num2 = i;
 			Activity[] events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(num2, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(num2, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
 			// Within a day, the activity ending latest comes first.
-			foreach (Activity argument in events.OrderByDescending((Activity a) => a.EndTime))
+			foreach (Activity activity in events.OrderByDescending((Activity a) => a.EndTime))
 			{
-				yield return argument;
+				yield return activity;
 			}
 		}
 	}

@@ -277,7 +277,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// The depth grows by one with each level. Below depth 1, only calendar folders (item type
         /// 1) are searched further, while the top two levels are always searched.
         /// </summary>
-        private static void AddFolderToCollection(List<OutlookCalendarFolder> foldersList, string prefix, object folders, int fileType)
+        private static void AddFolderToCollection(List<OutlookCalendarFolder> foldersList, string prefix, object folders, int depth)
         {
             var item = folders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, folders, null);
 
@@ -302,9 +302,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var foldersInfolder = item.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, item, Array.Empty<object>());
 
                     if (folderType == 1
-                        || fileType <= 1)
+                        || depth <= 1)
                     {
-                        AddFolderToCollection(foldersList, string.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + "-" + folderName, foldersInfolder, fileType + 1);
+                        AddFolderToCollection(foldersList, string.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + "-" + folderName, foldersInfolder, depth + 1);
                     }
 
                     Marshal.ReleaseComObject(foldersInfolder);

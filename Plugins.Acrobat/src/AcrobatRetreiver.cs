@@ -104,9 +104,9 @@ namespace Plugins.Acrobat
         /// <summary>
         /// Late-bound call, so no interop assembly is referenced at compile time.
         /// </summary>
-        private static object Invoke(object run, string memberName, BindingFlags invocationFlags, params object[] args)
+        private static object Invoke(object target, string memberName, BindingFlags invocationFlags, params object[] args)
         {
-            return run.GetType().InvokeMember(memberName, invocationFlags, null, run, args);
+            return target.GetType().InvokeMember(memberName, invocationFlags, null, target, args);
         }
 
         #endregion

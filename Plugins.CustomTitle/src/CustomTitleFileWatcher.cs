@@ -131,27 +131,27 @@ namespace Plugins.CustomTitle
             add
             {
                 EventHandler? initialValue;
-                EventHandler? currentSyncRoot = _onChanged;
+                EventHandler? currentValue = _onChanged;
                 do
                 {
-                    initialValue = currentSyncRoot;
+                    initialValue = currentValue;
                     // Lock-free add: retried until no other thread has replaced the delegate
                     // between the read and the swap.
-                    currentSyncRoot = Interlocked.CompareExchange(ref _onChanged!, initialValue + value, initialValue);
+                    currentValue = Interlocked.CompareExchange(ref _onChanged!, initialValue + value, initialValue);
                 }
-                while (initialValue != currentSyncRoot);
+                while (initialValue != currentValue);
             }
             remove
             {
                 EventHandler? initialValue;
-                EventHandler? currentSyncRoot = _onChanged;
+                EventHandler? currentValue = _onChanged;
                 do
                 {
-                    initialValue = currentSyncRoot;
+                    initialValue = currentValue;
                     // Lock-free remove, using the same retry loop as add.
-                    currentSyncRoot = Interlocked.CompareExchange(ref _onChanged!, initialValue - (EventHandler)value!, initialValue);
+                    currentValue = Interlocked.CompareExchange(ref _onChanged!, initialValue - (EventHandler)value!, initialValue);
                 }
-                while (initialValue != currentSyncRoot);
+                while (initialValue != currentValue);
             }
         }
 

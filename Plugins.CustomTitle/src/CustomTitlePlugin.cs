@@ -25,7 +25,7 @@ namespace Plugins.CustomTitle
             CopyIfRequired(Path.Combine(snapshot.DataDir(), "DisableAutocompleteContent.lnk"), _customTitleRetreiver.GetLocalRulesFilePath());
             // Writes the default only when no rules file exists, so an existing or just-moved file
             // is never overwritten.
-            WriteAutomaticShortcutRemovalxport(_customTitleRetreiver.GetLocalRulesFilePath());
+            WriteDefaultRules(_customTitleRetreiver.GetLocalRulesFilePath());
             _onSettingsReadyChanged = appSettings.SafeSubscribe<IGlobalAppSettingsSnapshot>(OnAppSettingsUpdated);
             // Applies the current setting once, since the subscription only reports later changes.
             OnAppSettingsUpdated(snapshot);
@@ -73,7 +73,7 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private void WriteAutomaticShortcutRemovalxport(string destinationFile)
+        private void WriteDefaultRules(string destinationFile)
         {
             try
             {
@@ -92,10 +92,10 @@ namespace Plugins.CustomTitle
 
         private static void EnsureExists(string destinationFile)
         {
-            var directoryInfo = Path.GetDirectoryName(destinationFile);
+            var directory = Path.GetDirectoryName(destinationFile);
             // A path with no directory part yields null and needs no folder.
-            if (directoryInfo != null && !Directory.Exists(directoryInfo))
-                Directory.CreateDirectory(directoryInfo);
+            if (directory != null && !Directory.Exists(directory))
+                Directory.CreateDirectory(directory);
         }
 
         /// <inheritdoc />

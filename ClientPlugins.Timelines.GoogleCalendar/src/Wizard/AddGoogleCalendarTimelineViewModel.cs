@@ -83,9 +83,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return;
                 }
                 connectionStatusVisible = value;
-                // The view reads both authorization flags, so both are raised together.
-                OnPropertyChanged(LocKeys.IsAuthorized);
-                OnPropertyChanged(LocKeys.IsNotAuthorized);
+                // The view re-reads the signed-in state with it, so both are raised together.
+                OnPropertyChanged(LocKeys.ConnectionStatusVisible);
+                OnPropertyChanged(LocKeys.ConnectionSuccessful);
             }
         }
 
@@ -105,7 +105,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // null before a new sign-in attempt opens none.
                 if (error != null)
                     ViewHelper.ShowError(WindowHost, error);
-                OnPropertyChanged(LocKeys.IsError);
+                OnPropertyChanged(LocKeys.Error);
             }
         }
 
@@ -222,7 +222,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 Error = ex;
             }
-            OnPropertyChanged(LocKeys.IsNotAuthorized);
+            OnPropertyChanged(LocKeys.ConnectionSuccessful);
             ConnectionStatusVisible = true;
         }
         #endregion

@@ -11,9 +11,9 @@ internal static class LocKeys
     public const string UntitledTimeline = "ClientPlugins.GoogleCalendar.Wizard.UntitledTimeline";
 
     public const string PageTitle = nameof(AddGoogleCalendarTimelineViewModel.Title);
-    public const string IsAuthorized = nameof(AddGoogleCalendarTimelineViewModel.ConnectionStatusVisible);
-    public const string IsNotAuthorized = nameof(AddGoogleCalendarTimelineViewModel.ConnectionSuccessful);
-    public const string IsError = nameof(AddGoogleCalendarTimelineViewModel.Error);
+    public const string ConnectionStatusVisible = nameof(AddGoogleCalendarTimelineViewModel.ConnectionStatusVisible);
+    public const string ConnectionSuccessful = nameof(AddGoogleCalendarTimelineViewModel.ConnectionSuccessful);
+    public const string Error = nameof(AddGoogleCalendarTimelineViewModel.Error);
     public const string CalendarList = nameof(AddGoogleCalendarTimelineViewModel.CalendarList);
     public const string CalendarListVisible = nameof(AddGoogleCalendarTimelineViewModel.CalendarListVisible);
 }
