@@ -60,13 +60,10 @@ using ManicTime.Office365Calendar.Models;
                     // dictionary makes First() throw, which is reported through the catch block.
                     Timeline timeline = timelinesWithTimestamps.Keys.First();
 
-                    DateTime endTime = toLocalTime;
-                    DateTime startTime = fromLocalTime;
-
                     // The times of day are dropped below, leaving whole dates, so equal from and
                     // to times still give that whole day.
-                    var start = new DateTime(startTime.Year, startTime.Month, startTime.Day, 00, 00, 20);
-                    var end = new DateTime(endTime.Year, endTime.Month, endTime.Day, 23, 59, 20);
+                    var start = new DateTime(fromLocalTime.Year, fromLocalTime.Month, fromLocalTime.Day, 00, 00, 20);
+                    var end = new DateTime(toLocalTime.Year, toLocalTime.Month, toLocalTime.Day, 23, 59, 20);
                     // The timeline's saved sign-in is handed to the shared credentials, so a fetch after a
                     // restart starts with its token, and a renewed one is saved on the timeline.
                     var exchangeTimeline = (ExchangeCalendarTimeline)timeline;

@@ -26,41 +26,35 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher
             )
         {
-            // Declared before assignment so the timeline factory lambda captures the registered
-            // type instance.
-            TimelineType timelineType = null!;
-            {
-                timelineType =
-                    new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation(PluginNameKey))
-                        .WithAllowMultipleInstances(true);
+            var timelineType =
+                new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation(PluginNameKey))
+                    .WithAllowMultipleInstances(true);
 
-                timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
 
-                // Each created timeline gets fixed names and a default display name taken from its
-                // timeline type's localized name.
-                timelineTypeRegistry
-                    .RegisterTimelineFactory("ManicTime/ExchangeCalendar", () =>
-                        new ExchangeCalendarTimeline(
-                            timelineType,
-                            "ExchangeCalendar",
-                            "ExchangeCalendar",
-                            timeline => timeline.TimelineType.GetDefaultDisplayName())
-                    );
-                timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
+            // Each created timeline gets fixed names and a default display name taken from its
+            // timeline type's localized name.
+            timelineTypeRegistry
+                .RegisterTimelineFactory("ManicTime/ExchangeCalendar", () =>
+                    new ExchangeCalendarTimeline(
+                        timelineType,
+                        "ExchangeCalendar",
+                        "ExchangeCalendar",
+                        timeline => timeline.TimelineType.GetDefaultDisplayName())
+                );
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
 
-                // All registrations use the same type key; the fetcher, loader and add-timeline
-                // view model are looked up by it, so the strings must stay identical.
-                sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
-                sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-                sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
-                sourceTypeRegistry
-                    .RegisterSourceType(
-                        new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("SourceType.ExchangeCalendar.Name"), 90)
-                            .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
-                            .WithIcon32Path("32/ExchangeCalendar32.png")
-                            .WithGetDescription(() => translator.GetTranslation("SourceType.ExchangeCalendar.Description")));
-            }
-
+            // All registrations use the same type key; the fetcher, loader and add-timeline
+            // view model are looked up by it, so the strings must stay identical.
+            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry
+                .RegisterSourceType(
+                    new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("SourceType.ExchangeCalendar.Name"), 90)
+                        .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
+                        .WithIcon32Path("32/ExchangeCalendar32.png")
+                        .WithGetDescription(() => translator.GetTranslation("SourceType.ExchangeCalendar.Description")));
         }
     }
 }

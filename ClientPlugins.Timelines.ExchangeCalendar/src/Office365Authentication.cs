@@ -79,7 +79,7 @@ public class Office365Authentication
         }
         catch (Exception ex)
         {
-            if (ex is Microsoft.Identity.Client.MsalUiRequiredException)
+            if (ex is MsalUiRequiredException)
             {
                 await AuthenticateAsync().ConfigureAwait(false);
             }

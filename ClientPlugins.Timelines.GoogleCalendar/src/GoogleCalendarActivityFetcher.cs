@@ -58,8 +58,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         () => this.timelineEntityFactory.Create<Group>(timeline),
                         () => this.timelineEntityFactory.Create<Activity>(timeline),
                         ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                        WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-                        WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift)).OrderByDescending(a => a.EndTime))
+                        WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+                        WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift)).OrderByDescending(a => a.EndTime))
                 {
                     // Because this is an iterator, a day is fetched only when the caller reaches
                     // it, and a caller that stops early skips the remaining requests.

@@ -58,6 +58,6 @@ public class GoogleCalendarPlugin
     private static GoogleCalendarTimeline CreateTimeline(TimelineType timelineType) => new GoogleCalendarTimeline(
         timelineType,
         TimelineTypeName,
-        $"{TimelineTypeNameResource}",
+        TimelineTypeNameResource,
         GetDefaultDisplayName);
 }

@@ -57,14 +57,12 @@ public class GoogleCalendarService
 			// AuthorizeAsync reuses a token already stored under timelineKey in _dataStore, so
 			// each timeline keeps its own consent; only a missing or rejected token brings up a
 			// browser sign-in.
-			var credentialTask = GoogleWebAuthorizationBroker.AuthorizeAsync(
+			return await GoogleWebAuthorizationBroker.AuthorizeAsync(
 				secrets,
 				scopes,
 				timelineKey,
 				cancellationToken,
 				_dataStore).ConfigureAwait(false);
-
-			return await credentialTask;
 		}
 		catch (ArgumentException)
 		{

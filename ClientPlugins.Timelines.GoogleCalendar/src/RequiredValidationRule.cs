@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // true.
             ValidationResult result = new ValidationResult(ResourceTables.GetInt(2) != 0, null);
 
-            if ( (object)value == null)
+            if (value == null)
             {
                 value = string.Empty;
             }

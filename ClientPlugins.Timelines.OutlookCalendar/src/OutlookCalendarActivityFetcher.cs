@@ -32,17 +32,13 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 	public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
 	{
 		OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
-		int num = endDate;
 		// The shift is read once, so every day in one enumeration uses the same boundaries.
 		DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 		// Day numbers run from endDate down to startDate inclusive; when startDate is greater than
 		// endDate nothing is returned.
-		for (int i = num; i >= startDate; i--)
+		for (int date = endDate; date >= startDate; date--)
 		{
-			// Copies the loop day into a local so each day's start and end are built from its own
-			// value.
-			int num2 = i;
-			Activity[] events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(num2, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(num2, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
+			Activity[] events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift), dayStartShift);
 			// Within a day, the activity ending latest comes first.
 			foreach (Activity activity in events.OrderByDescending((Activity a) => a.EndTime))
 			{

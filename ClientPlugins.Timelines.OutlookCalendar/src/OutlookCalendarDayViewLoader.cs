@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 		public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
 		{
-			ThreadHelper.QueueUserWorkItem((Action)delegate
+			ThreadHelper.QueueUserWorkItem(delegate
 			{
 				try
 				{
@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)key;
 							// The day start shift is read from a fresh settings snapshot on each
 							// call, so a changed shift applies on the next load.
-							onLoadComplete(new[] { key }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
+							onLoadComplete(new[] { key }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
 						}
 						catch (Exception ex)
 						{

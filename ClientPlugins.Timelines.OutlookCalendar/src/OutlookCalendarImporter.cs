@@ -173,20 +173,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
                             else
                             {
-                                var name = subject;
                                 // Subjects are compared case-insensitively. The first spelling
                                 // seen becomes the group name and the seed for its colour.
-                                if (!dict.ContainsKey(name.ToLower()))
+                                if (!dict.ContainsKey(subject.ToLower()))
                                 {
                                     var g = getNewGroup();
-                                    g.DisplayName = name;
+                                    g.DisplayName = subject;
                                     g.DisplayKey = g.DisplayName;
-                                    g.Color = RandomColorGenerator.GetRandomColor(name);
-                                    g.SourceId = name;
-                                    dict.Add(name.ToLower(), g);
+                                    g.Color = RandomColorGenerator.GetRandomColor(subject);
+                                    g.SourceId = subject;
+                                    dict.Add(subject.ToLower(), g);
                                 }
 
-                                activity.Group = dict[name.ToLower()];
+                                activity.Group = dict[subject.ToLower()];
                             }
 
                             // When info is present, the tooltip is the label followed by info, and

@@ -6,7 +6,7 @@ namespace Plugins.Acrobat
 {
   public class AcrobatPluginServiceConfigurator : IServiceConfigurator
   {
-    public void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+    public void ConfigureServices(IServiceCollection services)
     {
       // Registered as a singleton, so the cached title and document persist across calls.
       services.AddSingleton<IDocumentRetreiver, AcrobatRetreiver>();

@@ -149,7 +149,7 @@ namespace Plugins.CustomTitle
                 {
                     initialValue = currentValue;
                     // Lock-free remove, using the same retry loop as add.
-                    currentValue = Interlocked.CompareExchange(ref _onChanged!, initialValue - (EventHandler)value!, initialValue);
+                    currentValue = Interlocked.CompareExchange(ref _onChanged!, initialValue - value, initialValue);
                 }
                 while (initialValue != currentValue);
             }

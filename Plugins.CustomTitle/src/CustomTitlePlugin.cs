@@ -42,8 +42,7 @@ namespace Plugins.CustomTitle
         {
             try
             {
-                var fileExists = File.Exists(sourceFile);
-                if (!fileExists)
+                if (!File.Exists(sourceFile))
                     return;
                 // A source identical to the default holds nothing worth keeping, so it is deleted
                 // rather than moved.
@@ -77,8 +76,7 @@ namespace Plugins.CustomTitle
         {
             try
             {
-                var fileExists = File.Exists(destinationFile);
-                if (fileExists)
+                if (File.Exists(destinationFile))
                     return;
                 EnsureExists(destinationFile);
                 File.WriteAllText(destinationFile, Resource.LocalizedText);

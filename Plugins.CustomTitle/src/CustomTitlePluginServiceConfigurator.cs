@@ -18,10 +18,9 @@ namespace Plugins.CustomTitle
         {
             // One instance of each is created here so every resolved service shares the same
             // objects.
-            CustomTitleRetreiver? documentRetreiver = null;
             var recentFileRetriever = new JumpListRecentFileRetriever();
             services.AddSingleton(recentFileRetriever);
-            documentRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, recentFileRetriever);
+            var documentRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, recentFileRetriever);
             services.AddSingleton(documentRetreiver);
             // Registered under both its concrete type and the interface, so both resolve to this
             // same instance rather than two separate ones.

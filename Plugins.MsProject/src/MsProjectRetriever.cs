@@ -52,7 +52,7 @@ namespace Plugins.MsProject
             dynamic instance = null;
             try
             {
-                instance = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("MSProject.Application");
+                instance = MarshalEx.GetActiveObject("MSProject.Application");
                 var application = ReflectionDynamicWrapperExtension.AsDynamic(instance)
                     .ActiveProject;
                 var fullName = ReflectionDynamicWrapperExtension.AsDynamic(application)

@@ -194,9 +194,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // The cast throws if the edited timeline is not an ExchangeCalendarTimeline.
                 var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
-                var interval = State.EditedTimeline.UpdateInterval;
                 // Shown in seconds, e.g. an interval of 5 minutes becomes "300".
-                UpdateInterval = interval.TotalSeconds.ToString();
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
 
                 // Stored credentials are made global only when a token exists, so the test below
                 // can use them.
@@ -245,11 +244,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private bool VerifyModelOnMainThread()
         {
-            int res;
-
             // Empty or non-integer input silently resets to "1" instead of blocking the wizard;
             // e.g. "abc" or "1.5" become "1".
-            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out res))
+            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             {
                 UpdateInterval = "1";
             }
