@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             )
         {
             var timelineType =
-                new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation(PluginNameKey))
+                new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(PluginNameKey))
                     .WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimeline(timelineType);
@@ -35,23 +35,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Each created timeline gets fixed names and a default display name taken from its
             // timeline type's localized name.
             timelineTypeRegistry
-                .RegisterTimelineFactory("ManicTime/ExchangeCalendar", () =>
+                .RegisterTimelineFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () =>
                     new ExchangeCalendarTimeline(
                         timelineType,
                         "ExchangeCalendar",
                         "ExchangeCalendar",
                         timeline => timeline.TimelineType.GetDefaultDisplayName())
                 );
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
 
             // All registrations use the same type key; the fetcher, loader and add-timeline
-            // view model are looked up by it, so the strings must stay identical.
-            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
-            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+            // view model are looked up by it.
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, createAddExchangeCalendarSourceTimelineViewModel);
             sourceTypeRegistry
                 .RegisterSourceType(
-                    new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("SourceType.ExchangeCalendar.Name"), 90)
+                    new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation("SourceType.ExchangeCalendar.Name"), 90)
                         .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                         .WithIcon32Path("32/ExchangeCalendar32.png")
                         .WithGetDescription(() => translator.GetTranslation("SourceType.ExchangeCalendar.Description")));
